@@ -138,6 +138,11 @@ namespace EltaTo.SNEBS
 		}
 		#endregion
 		#region Constructors
+		static SNEBSMessage()
+		{
+			// Code page 1251 is served by .NET only once this provider is registered.
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+		}
 		public SNEBSMessage(SNEBSPeer from)
 		{
 			_from = from;
