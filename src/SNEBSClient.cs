@@ -1073,7 +1073,7 @@ namespace EltaTo.SNEBS
             {
                 return false;
             }
-            if (source.MsgSeqNo == 0)
+            if (source.MsgSeqNo <= 0)
             {
                 return false;
             }

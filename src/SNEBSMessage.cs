@@ -480,6 +480,7 @@ namespace EltaTo.SNEBS
 				
 			// Extract the rest of header
 			SNEBSPeer rec = new SNEBSPeer();
+			string destination = "";
 			for (int i = 1; i < lines.Length; i++)
 			{
 					// Only lines that split into exactly two parts are used. A value that itself
@@ -493,10 +494,10 @@ namespace EltaTo.SNEBS
 						
 						switch (tag)
 						{
-							// Destination and IPAddr are not copied into the message, so a parsed
-							// message always has an empty destination and the peer's IP address is
-							// not set here.
+							// IPAddr is not copied: the receiver sets the peer's IP address from the
+							// datagram.
 							case "DESTINATION":
+								destination = value;
 								break;
 							case "MSGSEQNO":
 								try
@@ -571,7 +572,7 @@ namespace EltaTo.SNEBS
 			}
 			// Done
 			
-			return new SNEBSMessage(uri, rec, body, "");
+			return new SNEBSMessage(uri, rec, body, destination);
 		}
 
 		/// <summary>

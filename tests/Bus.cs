@@ -3,6 +3,11 @@ using System.Diagnostics;
 using System.Net;
 using System.Threading;
 using EltaTo.SNEBS;
+using Xunit;
+
+// Every client of every test shares one bus, and a client answers any newcomer's join: tests
+// that count the updates a client sends must not overlap with another test's clients.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace EltaTo.SNEBS.Tests
 {

@@ -18,7 +18,7 @@ namespace EltaTo.SNEBS.Tests
         [Fact]
         public void RoundTripsThroughBytesAndString()
         {
-            var message = NewMessage("body text");
+            var message = NewMessage("body text", "SW2");
 
             var copy = SNEBSMessage.FromBytes(message.AsBytes());
             Assert.Equal("Stats", copy.URI);
@@ -33,6 +33,7 @@ namespace EltaTo.SNEBS.Tests
             Assert.Equal(66, copy.From.MsgSeqNo);
             Assert.Equal(message.From.RunningSince, copy.From.RunningSince);
             Assert.Equal("body text", copy.BodyAsString);
+            Assert.Equal("SW2", copy.Destination);
 
             Assert.Equal("body text", SNEBSMessage.FromString(message.AsString()).BodyAsString);
             Assert.Equal("Stats #66 \"Nice\" (SW1/hw1 ) [Class.Svc:8080]  - body text", message.ToString());

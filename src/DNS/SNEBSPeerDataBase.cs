@@ -233,7 +233,7 @@ namespace EltaTo.SNEBS.DNS
 
 						// A stored record whose last activity is older than the delay is replaced
 						// by any differing announcement, even one that differs only in IP address.
-						if ((foundRecord.LastActivity.Ticks + DELAY_UPDATEDNSRECORD) < DateTime.Now.Ticks)
+						if (foundRecord.LastActivity.AddMilliseconds(DELAY_UPDATEDNSRECORD) < DateTime.Now)
 						{
 							// *WE HAVE TO DELETE THE OLD RECORD*
 							// NB: It doesn't really matter at what time we had a least one advertisement, the latest we should use to delete an old record.
