@@ -47,5 +47,29 @@ namespace EltaTo.SNEBS.Tests
         {
             Assert.ThrowsAny<Exception>(() => SNEBSMessage.FromString(data));
         }
+
+        [Fact]
+        public void KeepsDefaultsForNumbersThatDoNotParse()
+        {
+            var message = SNEBSMessage.FromString("SNEBS Stats HTTP/1.1\r\nSwSerialNo: a\r\nMsgSeqNo: x\r\nSvcPort: y\r\nDistance: z\r\nRunSince: w\r\n\r\n");
+            Assert.Equal("A", message.From.SwSerialNo);
+            Assert.Equal(-1, message.From.MsgSeqNo);
+            Assert.Equal(0, message.From.SvcPort);
+            Assert.Equal(0, message.From.Distance);
+            Assert.Equal(DateTime.MinValue, message.From.RunningSince);
+        }
+
+        [Fact]
+        public void KeepsTextAndBytesAbove127()
+        {
+            var message = NewMessage("\u041f\u0440\u0438\u0432\u0435\u0442");
+            message.From.NiceName = "\u041a\u0443\u0445\u043d\u044f";
+            var copy = SNEBSMessage.FromBytes(message.AsBytes());
+            Assert.Equal(message.BodyAsString, copy.BodyAsString);
+            Assert.Equal(message.From.NiceName, copy.From.NiceName);
+
+            message.Body = new byte[] { 0, 127, 128, 200, 255 };
+            Assert.Equal(message.Body, SNEBSMessage.FromBytes(message.AsBytes()).Body);
+        }
     }
 }
