@@ -207,74 +207,113 @@ namespace EltaTo.SNEBS.DNS
             return _swSerialNo.Length > 0 && _svcClass.Length > 0 && _svcID.Length > 0;
         }
 
+        /// <summary>
+        /// True when the software serial number is the same, trimmed and ignoring case.
+        /// </summary>
         public bool IsSwSerialNoSameAs(string swSerialNo)
         {
             return IsSame(_swSerialNo, swSerialNo);
         }
 
+        /// <summary>
+        /// True when the hardware serial number is the same, trimmed and ignoring case.
+        /// </summary>
         public bool IsHwSerialNoSameAs(string hwSerialNo)
         {
             return IsSame(_hwSerialNo, hwSerialNo);
         }
 
+        /// <summary>
+        /// True when the service class is the same, trimmed and ignoring case.
+        /// </summary>
         public bool IsSvcClassSameAs(string svcClass)
         {
             return IsSame(_svcClass, svcClass);
         }
 
+        /// <summary>
+        /// True when the service ID is the same, trimmed and ignoring case.
+        /// </summary>
         public bool IsSvcIDSameAs(string svcID)
         {
             return IsSame(_svcID, svcID);
         }
 
+        /// <summary>
+        /// True when the two records have different software serial numbers (ignoring case).
+        /// </summary>
         public static bool IsDifferent_SwSerialNo(SNEBSPeerCore recordA, SNEBSPeerCore recordB)
         {
             CheckNotNull(recordA, recordB);
             return !recordA.IsSwSerialNoSameAs(recordB.SwSerialNo);
         }
 
+        /// <summary>
+        /// True when the two records have different hardware serial numbers (ignoring case).
+        /// </summary>
         public static bool IsDifferent_HwSerialNo(SNEBSPeerCore recordA, SNEBSPeerCore recordB)
         {
             CheckNotNull(recordA, recordB);
             return !recordA.IsHwSerialNoSameAs(recordB.HwSerialNo);
         }
 
+        /// <summary>
+        /// True when the two records have different service classes (ignoring case).
+        /// </summary>
         public static bool IsDifferent_SvcClass(SNEBSPeerCore recordA, SNEBSPeerCore recordB)
         {
             CheckNotNull(recordA, recordB);
             return !recordA.IsSvcClassSameAs(recordB.SvcClass);
         }
 
+        /// <summary>
+        /// True when the two records have different service IDs (ignoring case).
+        /// </summary>
         public static bool IsDifferent_SvcID(SNEBSPeerCore recordA, SNEBSPeerCore recordB)
         {
             CheckNotNull(recordA, recordB);
             return !recordA.IsSvcIDSameAs(recordB.SvcID);
         }
 
+        /// <summary>
+        /// True when the two records have different service ports.
+        /// </summary>
         public static bool IsDifferent_SvcPort(SNEBSPeerCore recordA, SNEBSPeerCore recordB)
         {
             CheckNotNull(recordA, recordB);
             return recordA.SvcPort != recordB.SvcPort;
         }
 
+        /// <summary>
+        /// True when the two records have different IP addresses.
+        /// </summary>
         public static bool IsDifferent_IPAddress(SNEBSPeerCore recordA, SNEBSPeerCore recordB)
         {
             CheckNotNull(recordA, recordB);
             return recordA.IPAddress != recordB.IPAddress;
         }
 
+        /// <summary>
+        /// True when the two records have different about paths.
+        /// </summary>
         public static bool IsDifferent_AboutPath(SNEBSPeerCore recordA, SNEBSPeerCore recordB)
         {
             CheckNotNull(recordA, recordB);
             return recordA.AboutPath != recordB.AboutPath;
         }
 
+        /// <summary>
+        /// True when the two records have different nice names.
+        /// </summary>
         public static bool IsDifferent_NiceName(SNEBSPeerCore recordA, SNEBSPeerCore recordB)
         {
             CheckNotNull(recordA, recordB);
             return recordA.NiceName != recordB.NiceName;
         }
 
+        /// <summary>
+        /// True when the two records have different distances.
+        /// </summary>
         public static bool IsDifferent_Distance(SNEBSPeerCore recordA, SNEBSPeerCore recordB)
         {
             CheckNotNull(recordA, recordB);
@@ -292,11 +331,17 @@ namespace EltaTo.SNEBS.DNS
             return Key.Length > 0 && Key == record.Key;
         }
 
+        /// <summary>
+        /// The hash of the Key.
+        /// </summary>
         public override int GetHashCode()
         {
             return Key.GetHashCode();
         }
 
+        /// <summary>
+        /// A short summary for log lines: nice name, key, service class, IP address and port.
+        /// </summary>
         public override string ToString()
         {
             return "\"" + NiceName + "\" " + Key + " [" + SvcClass + " " + IPAddress + ":" + SvcPort + "]";
