@@ -12,6 +12,12 @@ namespace EltaTo.SNEBS.Tests
 {
     public class ClientTests
     {
+        /// <summary>
+        /// A documentation address (RFC 5737) that this machine doesn't have: joining the group on
+        /// it fails here, so a client set to it never starts and sends nothing.
+        /// </summary>
+        private static readonly IPAddress NotOnThisMachine = IPAddress.Parse("203.0.113.1");
+
         [Fact]
         public void StartAndStop()
         {
@@ -94,9 +100,7 @@ namespace EltaTo.SNEBS.Tests
             using (var healthy = Bus.NewClient("Job 2 healthy"))
             using (var unreachable = Bus.NewClient("Job 2 unreachable"))
             {
-                // A documentation address (RFC 5737) that this machine doesn't have: joining the
-                // group on it fails here, so nothing is sent.
-                unreachable.IPAddress = IPAddress.Parse("203.0.113.1");
+                unreachable.IPAddress = NotOnThisMachine;
                 var watch = System.Diagnostics.Stopwatch.StartNew();
                 Assert.True(unreachable.AlwaysStart(2));
                 Assert.Equal(SNEBSClientState.Starting, unreachable.State);
@@ -118,8 +122,9 @@ namespace EltaTo.SNEBS.Tests
             var states = new ConcurrentQueue<SNEBSClientState>();
             using (var client = Bus.NewClient("Cancelled"))
             {
+                client.IPAddress = NotOnThisMachine;
                 client.OnStateChange += state => states.Enqueue(state);
-                Assert.True(client.AlwaysStart());
+                Assert.True(client.AlwaysStart(0)); // no limit: only Stop() ends it
                 client.Stop();
                 Assert.True(Bus.WaitFor(() => client.State == SNEBSClientState.Stopped));
             }

@@ -27,8 +27,8 @@ namespace EltaTo.SNEBS.Tests
                 a.Start();
                 b.Start();
 
-                Assert.True(b.SendEventMsg(new SNEBSMessage("snebsJoin", silent)));
                 var watch = Stopwatch.StartNew();
+                Assert.True(b.SendEventMsg(new SNEBSMessage("snebsJoin", silent)));
                 Assert.True(Bus.WaitFor(() => joined.Contains(silent.Key)));
 
                 Assert.True(Bus.WaitFor(() => left.Contains(silent.Key), 115000));
