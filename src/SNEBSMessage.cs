@@ -483,13 +483,13 @@ namespace EltaTo.SNEBS
 			string destination = "";
 			for (int i = 1; i < lines.Length; i++)
 			{
-					// Only lines that split into exactly two parts are used. A value that itself
-					// contains a colon gives three parts, so that line is ignored.
-					string[] elements = Regex.Split(lines[i].Trim(), ":");
+					// A line is split at its first colon only, so a value may itself contain colons.
+					// Lines without a colon are ignored.
+					string[] elements = lines[i].Trim().Split(new char[] { ':' }, 2);
 
 					if (elements.Length == 2)
 					{
-						string tag = elements[0].Trim().ToUpper();
+						string tag = elements[0].Trim().ToUpperInvariant();
 						string value = elements[1].Trim();
 						
 						switch (tag)
@@ -563,7 +563,7 @@ namespace EltaTo.SNEBS
 								{
 									if (Int32.Parse(value) != body.Length) throw new Exception("Header invalid (bad content length)");
 									}
-									catch
+									catch (FormatException)
 									{
 									}
 									break;

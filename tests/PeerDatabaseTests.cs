@@ -88,6 +88,8 @@ namespace EltaTo.SNEBS.Tests
             Assert.False(SNEBSPeer.IsDifferent_OnlyIPAddress(peer, NewPeer("127.0.0.2", "Kitchen")));
             Assert.Throws<ArgumentNullException>(() => SNEBSPeer.IsDifferent(peer, null));
 
+            sameButOlder.MsgSeqNo = 3;
+            Assert.Equal(1, sameButOlder.CountMessagesOutOfSequence);
             sameButOlder.MsgSeqNo = -5;
             Assert.Equal(-1, sameButOlder.MsgSeqNo);
         }

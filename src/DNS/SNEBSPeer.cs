@@ -74,6 +74,11 @@ namespace EltaTo.SNEBS.DNS
                 }
                 else
                 {
+                    // A number lower than the stored one is a message out of sequence.
+                    if (value < _msgSeqNo)
+                    {
+                        _countMessagesOutOfSequence++;
+                    }
                     _msgSeqNo = value;
                 }
             }
@@ -84,8 +89,7 @@ namespace EltaTo.SNEBS.DNS
         /// </summary>
         public int CountMessagesOutOfSequence
         {
-            // The counter has no setter, so it stays zero unless something in this class changes
-            // the field.
+            // The counter has no setter: MsgSeqNo's setter counts each number lower than the last.
             get
             {
                 return _countMessagesOutOfSequence;
