@@ -35,8 +35,8 @@ namespace EltaTo.SNEBS
         private const int TASKDELAY_START_FIRST = 100;
         private const int TASKDELAY_START_SUBSQ = 1000;
 
-        private const int TASKDELAY_UPDATE_FIRST = (int) (500 * 33);
-        private const int TASKDELAY_UPDATE_SUBSQ = (int) (500 * 33);
+        private const int TASKDELAY_UPDATE_FIRST = 500 * 33;
+        private const int TASKDELAY_UPDATE_SUBSQ = 500 * 33;
         private const int TASKDELAY_UPDATE_RANDOM = 1000;
 
         private const int TASKDELAY_DNSDATABASE_CHECK_FIRST = 10000;
@@ -106,7 +106,7 @@ namespace EltaTo.SNEBS
             if (handler != null && timer != null && record != null)
             {
                 
-                Log("Notifying Peer Joined (" + record?.ToString() + ")", LogLevel.INFO);
+                Log("Notifying Peer Joined (" + record.ToString() + ")", LogLevel.INFO);
                 timer.Add(new MultiTimer.TimerTask(0, 0, MultiTimer.RepeatBehavior.Never,
                     (MultiTimer.TimerTask task) =>
                     {
@@ -151,7 +151,7 @@ namespace EltaTo.SNEBS
             if (handler != null && timer != null && record != null)
             {               
                 
-                Log("Notifying Peer Updated (" + record?.ToString() + ")", LogLevel.INFO);
+                Log("Notifying Peer Updated (" + record.ToString() + ")", LogLevel.INFO);
                 timer.Add(new MultiTimer.TimerTask(0, 0, MultiTimer.RepeatBehavior.Never,
                     (MultiTimer.TimerTask task) =>
                     {
@@ -195,7 +195,7 @@ namespace EltaTo.SNEBS
             }
             if (handler != null && timer != null && record != null)
             {
-                Log("Notifying Peer Left (" + record?.ToString() + ")", LogLevel.INFO);
+                Log("Notifying Peer Left (" + record.ToString() + ")", LogLevel.INFO);
                 timer.Add(new MultiTimer.TimerTask(0, 0, MultiTimer.RepeatBehavior.Never,
                     (MultiTimer.TimerTask task) =>
                     {
@@ -239,7 +239,7 @@ namespace EltaTo.SNEBS
             }
             if (handler != null && timer != null && message != null)
             {               
-                Log("Notifying Message Received (" + message?.ToString() + ")", LogLevel.INFO);
+                Log("Notifying Message Received (" + message.ToString() + ")", LogLevel.INFO);
                 timer.Add(new MultiTimer.TimerTask(0, 0, MultiTimer.RepeatBehavior.Never,
                     (MultiTimer.TimerTask task) =>
                     {
@@ -477,16 +477,14 @@ namespace EltaTo.SNEBS
                 }
 
                 bool alreadyRunning = _server.Active;
+                if (alreadyRunning)
                 {
-                    if (alreadyRunning)
-                    {
-                        SendLeave();
-                    }
-                    _mydnsrecord.SwSerialNo = value;
-                    if (alreadyRunning)
-                    {
-                        SendJoin();
-                    }
+                    SendLeave();
+                }
+                _mydnsrecord.SwSerialNo = value;
+                if (alreadyRunning)
+                {
+                    SendJoin();
                 }
             }
         }
@@ -509,12 +507,10 @@ namespace EltaTo.SNEBS
                     return;
                 }
 
+                _mydnsrecord.HwSerialNo = value;
+                if (_server.Active)
                 {
-                    _mydnsrecord.HwSerialNo = value;
-                    if (_server.Active)
-                    {
-                        SendUpdate(DELAY_ONUPDATE);
-                    }
+                    SendUpdate(DELAY_ONUPDATE);
                 }
             }
         }
@@ -537,12 +533,10 @@ namespace EltaTo.SNEBS
                     return;
                 }
 
+                _mydnsrecord.SvcClass = value;
+                if (_server.Active)
                 {
-                    _mydnsrecord.SvcClass = value;
-                    if (_server.Active)
-                    {
-                        SendUpdate(DELAY_ONUPDATE);
-                    }
+                    SendUpdate(DELAY_ONUPDATE);
                 }
             }
         }
@@ -565,12 +559,10 @@ namespace EltaTo.SNEBS
                     return;
                 }
 
+                _mydnsrecord.SvcID = value;
+                if (_server.Active)
                 {
-                    _mydnsrecord.SvcID = value;
-                    if (_server.Active)
-                    {
-                        SendJoin();
-                    }
+                    SendJoin();
                 }
             }
         }
@@ -588,12 +580,10 @@ namespace EltaTo.SNEBS
                     return;
                 }                
                 
+                _mydnsrecord.SvcPort = value;
+                if (_server.Active)
                 {
-                    _mydnsrecord.SvcPort = value;
-                    if (_server.Active)
-                    {
-                        SendUpdate(DELAY_ONUPDATE);
-                    }
+                    SendUpdate(DELAY_ONUPDATE);
                 }
             }
         }
@@ -1416,7 +1406,7 @@ namespace EltaTo.SNEBS
 
         #endregion
 
-        #region Perodic Checks
+        #region Periodic Checks
 
         private MultiTimer.TimerTask NewTask_ScanLocalNICs()
         {
