@@ -12,7 +12,6 @@ namespace Alvotor.Logging
         Status3,
         INFO,
         WARNING,
-        Warning = WARNING,
         ERROR,
         FAULT
     }

@@ -110,7 +110,7 @@ namespace EltaTo.SNEBS.DNS
         /// </summary>
         protected LeaveDelegate _onLeave;
         /// <summary>
-        /// LeaveDelegateevent
+        /// LeaveDelegate event
         /// </summary>
         public event LeaveDelegate OnLeave
         {
@@ -163,7 +163,7 @@ namespace EltaTo.SNEBS.DNS
         /// <summary>
         /// LogLevel of filtering used to determine if a message should be logged or not.
         /// </summary>
-        public LogLevel _logFilter = LogLevel.Warning;
+        public LogLevel _logFilter = LogLevel.WARNING;
         /// <summary>
         /// Gets or sets the log filter which defines at which level messages may be logged. 
         /// </summary>
@@ -182,7 +182,7 @@ namespace EltaTo.SNEBS.DNS
         protected void Log(string message, LogLevel level = LogLevel.Status3)
         {
             // Messages below the filter level are dropped. The default Status3 level only gets
-            // logged if it ranks at or above the Warning filter.
+            // logged if it ranks at or above the WARNING filter.
             if (level < _logFilter) return;
 
             Logger.GetInstance().Log(new LogMessage(_logSource, message, level));
