@@ -34,7 +34,6 @@ namespace EltaTo.SNEBS.DNS
         #endregion
 
         #region Public properties
-        // Public properties
         public DateTime RunningSince
         {
             get
